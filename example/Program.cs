@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using EvleDor.DrawingProperties;
 
 namespace EvleDor.DrawingProperties.Example
 {
